@@ -89,17 +89,17 @@ namespace UnrarApplication
                 }
 
                 var exitCode = _archiveService.Extract(path, extractionDirectory, IsCancellationRequested, ThrowIfCancellationRequestedAction, () => RemoveArchive(extractionDirectory, isRemoveArchive));
-                if (exitCode == SevenZipExitCode.FatalError)
+                if (exitCode == SevenZipExitCode.FATAL_ERROR)
                 {
                     throw new IOException("File not found. Probably, there are some unrecognized characters in your download path. Please unpack the archive manually.");
                 }
 
-                if (exitCode == SevenZipExitCode.DataError)
+                if (exitCode == SevenZipExitCode.WARNING)
                 {
                     throw new InvalidDataException($"File \"{path}\" is corrupted. Please re-download it.");
                 }
 
-                if (exitCode == SevenZipExitCode.Success && File.Exists(path))
+                if (exitCode == SevenZipExitCode.NO_ERROR && File.Exists(path))
                 {
                     if (path.Contains(RAR_FILES_EXTENSION) || path.Contains(ZIP_FILES_EXTENSION))
                     {
@@ -107,7 +107,7 @@ namespace UnrarApplication
                     }
                 }
 
-                if (showDirectory && exitCode == SevenZipExitCode.Success)
+                if (showDirectory && exitCode == SevenZipExitCode.NO_ERROR)
                 {
                     OpenDirectory(extractionDirectory);
                 }
