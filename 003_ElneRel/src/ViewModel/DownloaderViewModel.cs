@@ -177,13 +177,13 @@ namespace ElneRel.ViewModel
             downloaderManager = manager;
             this.queue.StateChanged += DownloaderStateChanged;
 
-            if (this.queue.CurrentDownloader.State != DownloaderState.Ended)
+            if (this.queue.CurrentDownloader.State != DownloaderState.Finished)
             {
                 DownloaderStateChanged(this.queue, this.queue.CurrentDownloader.State);
             }
             else
             {
-                if (this.queue.Watermarked != null && this.queue.Watermarked.State != DownloaderState.Ended)
+                if (this.queue.Watermarked != null && this.queue.Watermarked.State != DownloaderState.Finished)
                 {
                     DownloaderStateChanged(this.queue, this.queue.Watermarked.State);
                 }
@@ -200,10 +200,10 @@ namespace ElneRel.ViewModel
         {
             switch (newState)
             {
-                case DownloaderState.Initialized:
+                case DownloaderState.Connecting:
                 case DownloaderState.Restarting:
-                    if (sender.CurrentDownloader.State == DownloaderState.Working || (sender.Watermarked != null && sender.Watermarked.State == DownloaderState.Working)
-                        || (sender.CurrentDownloader.State != DownloaderState.Paused && sender.CurrentDownloader.State != DownloaderState.Stopping && (sender.Watermarked == null || (sender.Watermarked.State != DownloaderState.Paused && sender.Watermarked.State != DownloaderState.Stopping))))
+                    if (sender.CurrentDownloader.State == DownloaderState.Downloading || (sender.Watermarked != null && sender.Watermarked.State == DownloaderState.Downloading)
+                        || (sender.CurrentDownloader.State != DownloaderState.Paused && sender.CurrentDownloader.State != DownloaderState.Cancaling && (sender.Watermarked == null || (sender.Watermarked.State != DownloaderState.Paused && sender.Watermarked.State != DownloaderState.Cancaling))))
                     {
                         State = ItemState.Working;
                         startRequested = false;
@@ -213,21 +213,21 @@ namespace ElneRel.ViewModel
                         State = ItemState.Paused;
                     }
                     break;
-                case DownloaderState.Working:
+                case DownloaderState.Downloading:
                     State = ItemState.Working;
                     startRequested = false;
                     break;
-                case DownloaderState.Stopping:
+                case DownloaderState.Cancaling:
                 case DownloaderState.Paused:
-                case DownloaderState.Unipitialized:
+                case DownloaderState.Idle:
                     State = ItemState.Paused;
                     startRequested = false;
                     break;
-                case DownloaderState.Ended:
+                case DownloaderState.Finished:
                     State = queue.UnpackingSuccessful ? ItemState.Ended : ItemState.UnpackingFailed;
                     startRequested = false;
                     break;
-                case DownloaderState.EndedWithError:
+                case DownloaderState.Error:
                     //avoid dialog box multiple times
                     if (State == ItemState.EndedWithError)
                         return;
@@ -265,14 +265,14 @@ namespace ElneRel.ViewModel
 
             FileNameVisibility = State == ItemState.UnpackingFailed ? "Hidden" : "Visible";
 
-            if (newState == DownloaderState.Ended)
+            if (newState == DownloaderState.Finished)
             {
 
                 Unpack(_isBackupFiles);
 
                 return;
             }
-            else if (newState == DownloaderState.EndedWithError)
+            else if (newState == DownloaderState.Error)
             {
                 sender.CurrentDownloader.Pause();
                 if (sender.Watermarked != null)
@@ -421,7 +421,7 @@ namespace ElneRel.ViewModel
 
         private string CurrentStatus()
         {
-            if (queue.CurrentDownloader.State != DownloaderState.Unipitialized)
+            if (queue.CurrentDownloader.State != DownloaderState.Idle)
             {
                 switch (State)
                 {

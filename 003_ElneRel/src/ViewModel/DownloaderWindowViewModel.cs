@@ -479,7 +479,7 @@ namespace ElneRel.ViewModel
 
         TaskbarManager.Instance.SetProgressValue(totalProgress, 100);
 
-        if (downloaderManager.Queues.Count(t => t.CurrentDownloader.State == MultiSegmentDownloader.Downloader.DownloaderState.Completed) == downloaderManager.Queues.Count)
+        if (downloaderManager.Queues.Count(t => t.CurrentDownloader.State == MultiSegmentDownloader.Downloader.DownloaderState.Finished) == downloaderManager.Queues.Count)
         {
           TaskbarManager.Instance.SetProgressState(TaskbarProgressBarState.Paused);
           return;
@@ -710,10 +710,10 @@ namespace ElneRel.ViewModel
     private bool AllReady()
     {
       return !this.Downloaders.Select(d => d.Queue).Any(
-        q => q.CurrentDownloader.State == MultiSegmentDownloader.Downloader.DownloaderState.Starting ||
+        q => q.CurrentDownloader.State == MultiSegmentDownloader.Downloader.DownloaderState.Connecting ||
              q.CurrentDownloader.State == MultiSegmentDownloader.Downloader.DownloaderState.Downloading ||
              (q.Watermarked != null &&
-              (q.Watermarked.State == MultiSegmentDownloader.Downloader.DownloaderState.Starting ||
+              (q.Watermarked.State == MultiSegmentDownloader.Downloader.DownloaderState.Connecting ||
                q.Watermarked.State == MultiSegmentDownloader.Downloader.DownloaderState.Downloading)));
     }
 
