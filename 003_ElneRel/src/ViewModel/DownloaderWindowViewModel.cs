@@ -13,7 +13,6 @@ using System.Windows.Media.Imaging;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using Microsoft.Win32;
-using Microsoft.WindowsAPICodePack.Shell;
 using Microsoft.WindowsAPICodePack.Taskbar;
 using MsgDialog = System.Windows.Forms;
 using ElneRel.Common;
@@ -433,6 +432,7 @@ namespace ElneRel.ViewModel
                 downloader.Ended += this.RedefineMaxRate;
               }
             }
+            this.StartTextRotation();
             break;
 
           case NotifyCollectionChangedAction.Remove:
@@ -875,6 +875,8 @@ namespace ElneRel.ViewModel
         Version appVersion = Assembly.GetExecutingAssembly().GetName().Version;
 
         this.HelpInstructions = helpInstructions + "\n\n\n" + "Version: " + appVersion.ToString();
+
+        this.MessagesHelper.Messages = api.GetMessages(this.Serial);
       }
       catch (Exception ex)
       {

@@ -8,8 +8,6 @@ using System.Linq;
 using System.Runtime.Serialization.Json;
 using GalaSoft.MvvmLight.Ioc;
 
-using Microsoft.WindowsAPICodePack.Shell.PropertySystem;
-using Microsoft.WindowsAPICodePack.Shell;
 using System.Windows.Input;
 using GalaSoft.MvvmLight.Command;
 using System.Net.NetworkInformation;
