@@ -10,6 +10,8 @@ using MultiSegmentDownloader.Downloader;
 namespace ElneRel.Models
 {
     [Serializable]
+    [KnownType(typeof(Downloader))]
+    [KnownType(typeof(List<Downloader>))]
     public class DownloadQueue: ISerializable
     {
         public event Action<DownloadQueue, DownloaderState> StateChanged;

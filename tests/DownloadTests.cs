@@ -1,0 +1,247 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using ElneRel.Helpers;
+using ElneRel.Models;
+using MultiSegmentDownloader.Downloader;
+using UnrarApplication;
+using Xunit;
+
+namespace ElneRel.Tests
+{
+    /// <summary>
+    /// The download jobs through the models, in the order the window's view models call them.
+    /// </summary>
+    public class DownloadTests
+    {
+        private static readonly string MainStateFile = Path.Combine(ProgramFolders.Documents, "Braberel", "Downloader", "elnerel_main.srl");
+
+        /// <summary>
+        /// What ThreadedDownload and AddDownloaders do with the product data of a code.
+        /// </summary>
+        private static DownloadQueue AddDownload(DownloadManager manager, TestProduct product, string folder)
+        {
+            var queues = manager.AddDownloads(product.GetProductData().Products.ToList(), folder, product.Code, 1, true).ToList();
+            manager.ChangeStateAfterAdding(queues);
+            PendingDownloadQueueHelper.AddToInprogress(product.Code, queues.Count);
+            return Assert.Single(queues);
+        }
+
+        private static void AssertFilesAsServed(TestServer server, TestProduct product, string folder)
+        {
+            foreach (var name in product.Files)
+                Assert.Equal(File.ReadAllBytes(Path.Combine(server.Folder.Path, name)), File.ReadAllBytes(Path.Combine(folder, name)));
+        }
+
+        private static long BytesOnDisk(string folder)
+        {
+            return Directory.GetFiles(folder).Sum(file => new FileInfo(file).Length);
+        }
+
+        [Fact]
+        public void DownloadsAProductAndUnpacksIt()
+        {
+            using (new ProgramFolders())
+            using (var server = new TestServer())
+            using (var target = new TempFolder())
+            {
+                var product = new TestProduct(server, "Strings", 256 * 1024, 32 * 1024);
+                var manager = new DownloadManager(int.MaxValue) { MaximumRate = 512 };
+                var queue = AddDownload(manager, product, target.Path);
+                var finished = 0;
+                queue.StateChanged += (sender, state) =>
+                {
+                    if (state == DownloaderState.Finished)
+                        Interlocked.Increment(ref finished);
+                };
+
+                TestProduct.WaitFor(() => finished > 0);
+                Thread.Sleep(300);
+                Assert.Equal(1, finished);
+                AssertFilesAsServed(server, product, target.Path);
+                foreach (var downloader in queue.DownloaderList.Concat(new[] { queue.Watermarked }))
+                    Assert.Equal(CryptographyHelper.GetMD5GenerateChecksum(downloader.FilePath), downloader.Md5Hash, StringComparer.OrdinalIgnoreCase);
+
+                // What DownloaderViewModel.Unpack does once the queue has finished.
+                foreach (var file in queue.GetFileToUnpack())
+                {
+                    if (ArchiveUnpacker.SupportExtension(Path.GetExtension(file)) || ArchiveUnpacker.SupportExtension(Path.GetExtension(Path.GetFileNameWithoutExtension(file))))
+                        ArchiveUnpacker.Default.Unpack(file, false, true);
+                }
+                ArchiveUnpacker.Default.Unpack(queue.Watermarked.FilePath, true, true);
+                PendingDownloadQueueHelper.CheckIsDownloadComplete(queue.SerialCode, queue.DirectoryToSave);
+
+                Assert.Equal(product.Content, File.ReadAllBytes(Path.Combine(target.Path, "Strings.wav")));
+                Assert.Equal(product.DemoContent, File.ReadAllBytes(Path.Combine(target.Path, "Strings-demo.wav")));
+                Assert.Equal(2, Directory.GetFiles(target.Path).Length);
+                Assert.True(File.Exists(Path.Combine(ProgramFolders.ApplicationData, "Braberel", "Downloader", "Completed", product.Code)));
+            }
+        }
+
+        [Fact]
+        public void PausesAndResumesADownload()
+        {
+            using (new ProgramFolders())
+            using (var server = new TestServer())
+            using (var target = new TempFolder())
+            {
+                var product = new TestProduct(server, "Brass", 128 * 1024, 32 * 1024);
+                var manager = new DownloadManager(int.MaxValue) { MaximumRate = 64 };
+                var queue = AddDownload(manager, product, target.Path);
+                var states = new List<DownloaderState>();
+                queue.StateChanged += (sender, state) => { lock (states) states.Add(state); };
+
+                TestProduct.WaitFor(() => queue.TotalTransfered > 16 * 1024);
+                manager.PauseAll();
+                var kept = queue.TotalTransfered;
+                Thread.Sleep(300);
+
+                Assert.Equal(DownloaderState.Paused, states.Last());
+                Assert.Equal(kept, queue.TotalTransfered);
+                Assert.Equal(kept, BytesOnDisk(target.Path));
+                Assert.InRange(kept, 1, queue.TotalSize - 1);
+
+                manager.StartAll();
+                TestProduct.WaitFor(() => queue.IsFinished);
+                AssertFilesAsServed(server, product, target.Path);
+            }
+        }
+
+        [Fact]
+        public void KeepsTheListAcrossRestarts()
+        {
+            using (new ProgramFolders())
+            using (var server = new TestServer())
+            using (var target = new TempFolder())
+            {
+                var product = new TestProduct(server, "Choir", 128 * 1024, 32 * 1024);
+                var before = new DownloadManager(int.MaxValue) { MaximumRate = 64 };
+                var queue = AddDownload(before, product, target.Path);
+                TestProduct.WaitFor(() => queue.TotalTransfered > 16 * 1024);
+                before.PauseAll();
+                before.SaveState();
+
+                var restored = Assert.Single(new DownloadManager(int.MaxValue).Queues);
+                Assert.Equal(product.Name, restored.InstrumentName);
+                Assert.Equal(product.Code, restored.SerialCode);
+                Assert.Equal(target.Path, restored.DirectoryToSave);
+                Assert.Equal(queue.TotalTransfered, restored.TotalTransfered);
+
+                // With the main file damaged, the reserve file is read.
+                Thread.Sleep(300);
+                File.WriteAllText(MainStateFile, "damaged");
+                var after = new DownloadManager(int.MaxValue);
+                restored = Assert.Single(after.Queues);
+                Assert.Equal(queue.TotalTransfered, restored.TotalTransfered);
+
+                after.StartAll();
+                TestProduct.WaitFor(() => restored.IsFinished);
+                AssertFilesAsServed(server, product, target.Path);
+            }
+        }
+
+        [Fact]
+        public void DeletesDownloadsAndRefusesTheSameProductInTheSameFolder()
+        {
+            using (new ProgramFolders())
+            using (var server = new TestServer())
+            using (var target = new TempFolder())
+            {
+                var strings = new TestProduct(server, "Strings", 16 * 1024, 8 * 1024);
+                var brass = new TestProduct(server, "Brass", 512 * 1024, 8 * 1024);
+                var manager = new DownloadManager(int.MaxValue);
+                var removed = new List<DownloadQueue>();
+                manager.CollectionChanged += (sender, e) =>
+                {
+                    if (e.Action == NotifyCollectionChangedAction.Remove)
+                        removed.AddRange(e.OldItems.Cast<DownloadQueue>());
+                };
+
+                var done = AddDownload(manager, strings, target.Path);
+                TestProduct.WaitFor(() => done.IsFinished);
+                manager.MaximumRate = 16;
+                var running = AddDownload(manager, brass, target.Path);
+
+                var products = strings.GetProductData().Products.Concat(brass.GetProductData().Products).ToList();
+                Assert.Equal(new[] { "Brass" }, manager.GetSameDownloads(products, target.Path).Select(p => p.Name));
+                Assert.Empty(manager.GetSameDownloads(products, Path.Combine(target.Path, "other")));
+
+                manager.QueueAdding += (product, path) => false;
+                Assert.Empty(manager.AddDownloads(products, Path.Combine(target.Path, "other"), brass.Code));
+
+                done.UnpackingSuccessful = false;
+                manager.DeleteAllFinished();
+                Assert.Equal(new[] { done, running }, manager.Queues);
+                done.UnpackingSuccessful = true;
+                manager.DeleteAllFinished();
+                Assert.Equal(new[] { running }, manager.Queues);
+                Assert.Equal(new[] { done }, removed);
+
+                manager.DeleteDownload(running);
+                var kept = running.TotalTransfered;
+                Thread.Sleep(300);
+                Assert.Empty(manager.Queues);
+                Assert.Equal(new[] { done, running }, removed);
+                Assert.Equal(kept, running.TotalTransfered);
+            }
+        }
+
+        [Fact]
+        public void SharesTheSpeedLimitAmongQueuesAndTheirDownloads()
+        {
+            using (new ProgramFolders())
+            using (var server = new TestServer())
+            using (var target = new TempFolder())
+            {
+                // The main parts are missing on the server, so those downloads keep retrying.
+                server.Folder.File("Brass_12345.zip", new byte[1024]);
+                Product Product(string name) => new Product
+                {
+                    Name = name,
+                    MainParts = new List<string> { new Uri(TestServer.Address, name + ".zip.001").ToString() },
+                    WatermarkedPart = new Uri(TestServer.Address, name + "_12345.zip").ToString(),
+                    TotalSize = 1024
+                };
+                var manager = new DownloadManager(int.MaxValue) { MaximumRate = 64 };
+                var waiting = manager.AddDownloads(new List<Product> { Product("Strings") }, target.Path, "Strings").Single();
+                var other = manager.AddDownloads(new List<Product> { Product("Brass") }, target.Path, "Brass").Single();
+
+                Assert.Equal(new long[] { 32, 32 }, manager.Queues.Select(q => q.MaximumRate));
+                Assert.Equal(16, waiting.CurrentDownloader.MaximumRate);
+                Assert.Equal(16, waiting.Watermarked.MaximumRate);
+
+                // A finished watermarked part leaves the queue's whole share to the current download.
+                TestProduct.WaitFor(() => other.Watermarked.State == DownloaderState.Finished);
+                manager.MaximumRate = 128;
+                Assert.Equal(32, waiting.CurrentDownloader.MaximumRate);
+                Assert.Equal(32, waiting.Watermarked.MaximumRate);
+                Assert.Equal(64, other.CurrentDownloader.MaximumRate);
+
+                manager.PauseAll();
+            }
+        }
+
+        [Fact]
+        public void QueueFiguresFollowItsDownloads()
+        {
+            using (new ProgramFolders())
+            using (var server = new TestServer())
+            using (var target = new TempFolder())
+            {
+                var manager = new DownloadManager(int.MaxValue) { MaximumRate = 64 };
+                var queue = AddDownload(manager, new TestProduct(server, "Choir", 128 * 1024, 32 * 1024), target.Path);
+
+                TestProduct.WaitFor(() => queue.Rate > 0);
+                Assert.InRange(queue.TotalLeft, TimeSpan.FromSeconds(0.1), TimeSpan.FromSeconds(30));
+
+                manager.PauseAll();
+                Assert.Equal(TimeSpan.MaxValue, queue.TotalLeft);
+                Assert.Equal(BytesOnDisk(target.Path), queue.TotalTransfered);
+                Assert.Equal((double)queue.TotalTransfered / queue.TotalSize * 100, queue.TotalProgress);
+            }
+        }
+    }
+}
