@@ -117,11 +117,13 @@ namespace ElneRel.Tests
             using (var server = new TestServer())
             using (var target = new TempFolder())
             {
-                var product = new TestProduct(server, "Choir", 128 * 1024, 32 * 1024);
+                var product = new TestProduct(server, "Choir", 256 * 1024, 32 * 1024);
                 var before = new DownloadManager(int.MaxValue) { MaximumRate = 64 };
                 var queue = AddDownload(before, product, target.Path);
-                TestProduct.WaitFor(() => queue.TotalTransfered > 16 * 1024);
+                // Paused on its last main part: the queue's current downloader is also in its list.
+                TestProduct.WaitFor(() => queue.DownloaderList[0].State == DownloaderState.Finished && queue.DownloaderList[1].Transfered > 0);
                 before.PauseAll();
+                Assert.Same(queue.DownloaderList[1], queue.CurrentDownloader);
                 before.SaveState();
 
                 var restored = Assert.Single(new DownloadManager(int.MaxValue).Queues);
@@ -137,8 +139,10 @@ namespace ElneRel.Tests
                 restored = Assert.Single(after.Queues);
                 Assert.Equal(queue.TotalTransfered, restored.TotalTransfered);
 
+                var finished = false;
+                restored.StateChanged += (sender, state) => finished |= state == DownloaderState.Finished;
                 after.StartAll();
-                TestProduct.WaitFor(() => restored.IsFinished);
+                TestProduct.WaitFor(() => finished && restored.IsFinished);
                 AssertFilesAsServed(server, product, target.Path);
             }
         }

@@ -14,7 +14,7 @@ namespace ElneRel.Helpers
         {
             using (Stream stream = File.Open(filename, FileMode.Create))
             {
-                var serializer = new DataContractSerializer(typeof(T));
+                var serializer = new DataContractSerializer(typeof(T), null, int.MaxValue, false, true, null);
                 serializer.WriteObject(stream, objectToSerialize);
                 stream.Close();
             }
@@ -24,7 +24,7 @@ namespace ElneRel.Helpers
         {
             using (Stream stream = File.Open(filename, FileMode.Open))
             {
-                var serializer = new DataContractSerializer(typeof(T));
+                var serializer = new DataContractSerializer(typeof(T), null, int.MaxValue, false, true, null);
                 T obj = default(T);
                 // A zero-length file yields default(T) rather than a parse error.
                 if (stream.Length > 0)

@@ -623,6 +623,7 @@ namespace ElneRel.ViewModel
           if (data != null && data.Message != null)
           {
             Dialogs.MessageBox.MessageBox.ShowDialog(data.Message.Subject, data.Message.Body, "OK", System.Drawing.SystemIcons.Information.ToBitmap());
+            return;
           }
           else
           {
