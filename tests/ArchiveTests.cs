@@ -86,11 +86,30 @@ namespace ElneRel.Tests
         }
 
         [Fact]
+        public void CancelUnpackingStopsTheExtractionItFinds()
+        {
+            using (var temp = new TempFolder())
+            {
+                var content = TempFolder.RandomBytes(4000, 5);
+                var parts = MakeSplitZip(temp, "song", ("song.wav", content));
+
+                ArchiveUnpacker.Default.CancelUnpacking();
+                var error = Assert.Throws<ApplicationException>(() => ArchiveUnpacker.Default.Unpack(parts[0], false, true));
+                Assert.IsType<OperationCanceledException>(error.InnerException.InnerException);
+                Assert.All(parts, part => Assert.True(File.Exists(part)));
+
+                // The cancel ends with the extraction it stopped: the next one runs.
+                ArchiveUnpacker.Default.Unpack(parts[0], false, true);
+                Assert.Equal(content, File.ReadAllBytes(Path.Combine(temp.Path, "song.wav")));
+            }
+        }
+
+        [Fact]
         public void RemoveArchiveTakesOnlyThePartsOfTheArchive()
         {
             using (var temp = new TempFolder())
             {
-                var names = new[] { "set.part1.rar", "set.part2.rar", "other.rar", "set.txt", "pack.zip.001", "pack.zip.002", "other.zip" };
+                var names = new[] { "set.part1.rar", "set.part2.rar", "other.rar", "set.txt", "pack.zip.001", "pack.zip.002", "other.zip", "asset.rar", "backpack.zip" };
                 foreach (var name in names)
                     temp.File(name, new byte[1]);
 
@@ -100,7 +119,7 @@ namespace ElneRel.Tests
                 ArchiveUnpacker.RemoveArchive(Path.Combine(temp.Path, "set.part1.rar"), true);
                 ArchiveUnpacker.RemoveArchive(Path.Combine(temp.Path, "pack.zip.001"), true);
 
-                Assert.Equal(new[] { "other.rar", "other.zip", "set.txt" },
+                Assert.Equal(new[] { "asset.rar", "backpack.zip", "other.rar", "other.zip", "set.txt" },
                     Directory.GetFiles(temp.Path).Select(Path.GetFileName).OrderBy(n => n).ToArray());
             }
         }

@@ -111,6 +111,109 @@ namespace ElneRel.Tests
         }
 
         [Fact]
+        public void MovesOnWhenTheNextPartFinishedFirst()
+        {
+            using (new ProgramFolders())
+            using (var server = new TestServer())
+            using (var target = new TempFolder())
+            {
+                var first = TempFolder.RandomBytes(800 * 1024, 6);
+                server.Folder.File("Organ.zip.001", first);
+                server.Folder.File("Organ.zip.002", new byte[2048]);
+                var product = new Product
+                {
+                    Name = "Organ",
+                    MainParts = new List<string> { new Uri(TestServer.Address, "Organ.zip.001").ToString(), new Uri(TestServer.Address, "Organ.zip.002").ToString() },
+                    TotalSize = first.Length + 2048
+                };
+                var manager = new DownloadManager(int.MaxValue) { MaximumRate = 16 };
+                var queue = manager.AddDownloads(new List<Product> { product }, target.Path, "Organ").Single();
+                var finished = false;
+                queue.StateChanged += (sender, state) => finished |= state == DownloaderState.Finished;
+
+                // Paused, and resumed from a file 97.5 % complete: the first part ends slowly.
+                TestProduct.WaitFor(() => queue.CurrentDownloader.Transfered > 0);
+                manager.PauseAll();
+                File.WriteAllBytes(queue.CurrentDownloader.FilePath, first.Take(first.Length * 975 / 1000).ToArray());
+                manager.StartAll();
+
+                // The window's progress timer reads TotalProgress, which starts the small second part past 98 %.
+                TestProduct.WaitFor(() => queue.TotalProgress > 0 && queue.DownloaderList[1].State == DownloaderState.Finished);
+                Assert.NotEqual(DownloaderState.Finished, queue.DownloaderList[0].State);
+                TestProduct.WaitFor(() => finished && queue.IsFinished);
+                Assert.Same(queue.DownloaderList[1], queue.CurrentDownloader);
+                Assert.Equal(first, File.ReadAllBytes(queue.DownloaderList[0].FilePath));
+            }
+        }
+
+        [Fact]
+        public void StartsAQueueAddedWithoutAutoStartWhenAsked()
+        {
+            using (new ProgramFolders())
+            using (var server = new TestServer())
+            using (var target = new TempFolder())
+            {
+                var product = new TestProduct(server, "Brass", 128 * 1024, 32 * 1024);
+                var manager = new DownloadManager(int.MaxValue) { MaximumRate = 512 };
+                var queue = manager.AddDownloads(product.GetProductData().Products.ToList(), target.Path, product.Code, 1, false).Single();
+                var finished = false;
+                queue.StateChanged += (sender, state) => finished |= state == DownloaderState.Finished;
+
+                Thread.Sleep(300);
+                Assert.Equal(0, queue.TotalTransfered);
+
+                manager.StartAll();
+                TestProduct.WaitFor(() => finished && queue.IsFinished);
+                AssertFilesAsServed(server, product, target.Path);
+            }
+        }
+
+        [Fact]
+        public void SavesTheListWhileQueuesAreAddedAndRemoved()
+        {
+            using (new ProgramFolders())
+            using (var target = new TempFolder())
+            {
+                List<Product> Products() => new List<Product> { new Product { Name = "Horns", MainParts = new List<string> { "http://localhost/Horns.zip" } } };
+                var manager = new DownloadManager(int.MaxValue);
+                for (var i = 0; i < 30; i++)
+                    manager.AddDownloads(Products(), target.Path, "Horns-1-(Win)", 1, false);
+
+                // Another thread adds and deletes a queue while the list is saved.
+                Exception error = null;
+                var saving = true;
+                var changer = new Thread(() =>
+                {
+                    try
+                    {
+                        while (saving)
+                            manager.DeleteDownload(manager.AddDownloads(Products(), target.Path, "Horns-1-(Win)", 1, false).Single());
+                    }
+                    catch (Exception e)
+                    {
+                        error = e;
+                    }
+                });
+                changer.Start();
+                try
+                {
+                    for (var i = 0; i < 40; i++)
+                    {
+                        manager.SaveState();
+                        Thread.Sleep(1);
+                    }
+                }
+                finally
+                {
+                    saving = false;
+                    changer.Join();
+                }
+
+                Assert.Null(error);
+            }
+        }
+
+        [Fact]
         public void KeepsTheListAcrossRestarts()
         {
             using (new ProgramFolders())

@@ -28,6 +28,7 @@ namespace ElneRel.Tests
             {
                 WriteRecord("Queue", "Horns-1-(Win)", new { Name = "French Horns" });
                 WriteRecord("Queue", "StringEnsemble-Pro-X12-(Win)", new { Name = "" });
+                WriteRecord("Queue", "Choir-(Win)", new { Name = "" });
                 WriteRecord("Queue", "Started-1-(Win)", new { Name = "Started" });
                 WriteRecord("Inprogress", "Started-1-(Win)", new { DownloadedCount = 0, TotalCount = 1 });
                 WriteRecord("Queue", "Done-1-(Win)", new { Name = "Done" });
@@ -37,9 +38,9 @@ namespace ElneRel.Tests
                 var pending = PendingDownloadQueueHelper.GetPendingDownloadCollection((code, showDialog) => requested.Add(code + " " + showDialog))
                     .OrderBy(p => p.SerialCode).ToList();
 
-                Assert.Equal(new[] { "Horns-1-(Win)", "StringEnsemble-Pro-X12-(Win)" }, pending.Select(p => p.SerialCode));
-                Assert.Equal(new[] { "French Horns", "String Ensemble - Pro" }, pending.Select(p => p.InstrumentName));
-                pending[0].DownloadCommand.Execute(null);
+                Assert.Equal(new[] { "Choir-(Win)", "Horns-1-(Win)", "StringEnsemble-Pro-X12-(Win)" }, pending.Select(p => p.SerialCode));
+                Assert.Equal(new[] { "Choir", "French Horns", "String Ensemble - Pro" }, pending.Select(p => p.InstrumentName));
+                pending[1].DownloadCommand.Execute(null);
                 Assert.Equal(new[] { "Horns-1-(Win) True" }, requested);
 
                 // Two products bought with one code: the record moves on the second finished one.

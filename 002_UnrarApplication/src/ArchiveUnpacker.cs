@@ -33,7 +33,7 @@ namespace UnrarApplication
         /// <summary>
         /// A regular expression to get a rar archive file name.
         /// </summary>
-        public const string ARCHIVE_RAR_REGULAR_PATTERN = @"(:?.part\d+)?.rar$";
+        public const string ARCHIVE_RAR_REGULAR_PATTERN = @"(?:\.part\d+)?\.rar$";
 
         private static List<string> supportedExtensions = new List<string> { RAR_FILES_EXTENSION, ZIP_FILES_EXTENSION };
 
@@ -88,7 +88,7 @@ namespace UnrarApplication
                     return;
                 }
 
-                var exitCode = _archiveService.Extract(path, extractionDirectory, IsCancellationRequested, ThrowIfCancellationRequestedAction, () => RemoveArchive(extractionDirectory, isRemoveArchive));
+                var exitCode = _archiveService.Extract(path, extractionDirectory, () => IsCancellationRequested?.Invoke() == true, () => ThrowIfCancellationRequestedAction?.Invoke(), () => RemoveArchive(extractionDirectory, isRemoveArchive));
                 if (exitCode == SevenZipExitCode.FATAL_ERROR)
                 {
                     throw new IOException("File not found. Probably, there are some unrecognized characters in your download path. Please unpack the archive manually.");
@@ -128,6 +128,10 @@ namespace UnrarApplication
             {
                 throw new ApplicationException("Unpack process hass been failed.", ex);
             }
+            finally
+            {
+                IsCancellationRequested = null;
+            }
         }
 
         /// <summary>
@@ -159,6 +163,7 @@ namespace UnrarApplication
         public void CancelUnpacking()
         {
             IsCancellationRequested = () => true;
+            ThrowIfCancellationRequestedAction = () => throw new OperationCanceledException();
         }
 
         /// <summary>
@@ -187,7 +192,7 @@ namespace UnrarApplication
                     archiveNameWithoutExtension = Path.GetFileNameWithoutExtension(archiveNameWithoutExtension);
                 }
 
-                archiveFileNamesPattern = new Regex(archiveNameWithoutExtension + ARCHIVE_ZIP_REGULAR_PATTERN);
+                archiveFileNamesPattern = new Regex("^" + Regex.Escape(archiveNameWithoutExtension) + ARCHIVE_ZIP_REGULAR_PATTERN);
             }
             else if (extension == RAR_FILES_EXTENSION)
             {
@@ -197,7 +202,7 @@ namespace UnrarApplication
                     archiveNameWithoutExtension = Path.GetFileNameWithoutExtension(archiveNameWithoutExtension);
                 }
 
-                archiveFileNamesPattern = new Regex(archiveNameWithoutExtension + ARCHIVE_RAR_REGULAR_PATTERN);
+                archiveFileNamesPattern = new Regex("^" + Regex.Escape(archiveNameWithoutExtension) + ARCHIVE_RAR_REGULAR_PATTERN);
             }
             else
             {
@@ -221,7 +226,7 @@ namespace UnrarApplication
             var folder = new DirectoryInfo(directory);
             var allFiles = Directory.GetFiles(folder.FullName);
 
-            var files = allFiles.Where(file => regex.IsMatch(file));
+            var files = allFiles.Where(file => regex.IsMatch(Path.GetFileName(file)));
 
             return files;
         }

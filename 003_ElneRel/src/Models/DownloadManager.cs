@@ -105,6 +105,7 @@ namespace ElneRel.Models
             var serializer = new Serializer<List<DownloadQueue>>();
 
             lock (saveLockObject)
+            lock (Queues)
             {
                 serializer.SerializeObject(mainSerialisationFile, this.Queues);
                 serializer.SerializeObject(reservSerialisationFile, Queues);
@@ -136,7 +137,7 @@ namespace ElneRel.Models
 
                         if (OnQueueAdding(product, directoryToSave))
                         {
-                            var queue = new DownloadQueue(product, directoryToSave, serialCode, segmentCount);
+                            var queue = new DownloadQueue(product, directoryToSave, serialCode, segmentCount, autoStart);
                             Queues.Add(queue);
                             addedDownloads.Add(queue);
                         }

@@ -42,6 +42,7 @@ namespace ElneRel.Models
                     && HiddenDownloader.State != DownloaderState.Downloading
                     && HiddenDownloader.State != DownloaderState.Connecting
                     && CurrentDownloader != null
+                    && CurrentDownloader.State == DownloaderState.Downloading
                     && CurrentDownloader.Progress > ProgressToStartPreparingNextDownload)
                 {
                     HiddenDownloader.Start();
@@ -146,11 +147,12 @@ namespace ElneRel.Models
 
                 SerialCode = serialCode;
 
-                AddWatermarkedDownload(instrument.WatermarkedPart, directoryToSave, segmentCount);
+                AddWatermarkedDownload(instrument.WatermarkedPart, directoryToSave, segmentCount, autoStart);
 
-                if (autoStart && CurrentDownloader != null)
+                if (CurrentDownloader != null)
                 {
-                    CurrentDownloader.Start();
+                    if (autoStart)
+                        CurrentDownloader.Start();
                     CurrentDownloader.StateChanged += DownloaderStateChanged;
                     HiddenDownloader = GetNextDownloader(); 
                 }
@@ -166,12 +168,13 @@ namespace ElneRel.Models
             }
         }
 
-        private void AddWatermarkedDownload(string watrmarkedUrl, string directoryToSave, int segmentCount)
+        private void AddWatermarkedDownload(string watrmarkedUrl, string directoryToSave, int segmentCount, bool autoStart)
         {
             if (!string.IsNullOrEmpty(watrmarkedUrl))
             {
                 Watermarked = GetNewDownload(watrmarkedUrl, directoryToSave, segmentCount);
-                Watermarked.Start();
+                if (autoStart)
+                    Watermarked.Start();
                 Watermarked.StateChanged += DownloaderStateChanged;
             }
         }
@@ -223,9 +226,9 @@ namespace ElneRel.Models
                     if (CurrentDownloader.State == DownloaderState.Finished)
                     {
                         CurrentDownloader = HiddenDownloader;
-                        CurrentDownloader.Start();
-                        CurrentDownloader.StateChanged += DownloaderStateChanged;
                         HiddenDownloader = GetNextDownloader();
+                        CurrentDownloader.StateChanged += DownloaderStateChanged;
+                        CurrentDownloader.Start();
                         RedefineMaximumRate();
                     }
                     break;

@@ -325,9 +325,9 @@ namespace ElneRel.ViewModel
         {
             if (startRequested || State == ItemState.Working)
                 return;
+            startRequested = true;
             var sthread = new Thread(() =>
             {
-                startRequested = true;
                 FileNameVisibility = "Visible";
                 queue.Start();
             });

@@ -358,6 +358,7 @@ namespace ElneRel.ViewModel
 
             if (folderDialog.ShowDialog(new WindowWrapper(Application.Current.MainWindow)) == MsgDialog.DialogResult.OK)
             {
+              SaveLastSelectedFolder(folderDialog.SelectedPath);
               foreach (var code in serialCodes)
               {
                 Serial = code;
@@ -570,7 +571,7 @@ namespace ElneRel.ViewModel
     {
       try
       {
-        var key = Registry.CurrentUser.CreateSubKey(LastSelectedFolderRegistryEntryPath);
+        using var key = Registry.CurrentUser.CreateSubKey(LastSelectedFolderRegistryEntryPath);
         key.SetValue("lastSelectedFolder", folderPath);
       }
       catch (Exception ex)
@@ -585,7 +586,7 @@ namespace ElneRel.ViewModel
 
       try
       {
-        var key = Registry.CurrentUser.OpenSubKey(LastSelectedFolderRegistryEntryPath);
+        using var key = Registry.CurrentUser.OpenSubKey(LastSelectedFolderRegistryEntryPath);
         if (key != null)
         {
           lastSelectedFolder = (string)key.GetValue("lastSelectedFolder");

@@ -57,7 +57,7 @@ namespace ElneRel.ViewModel
         private string getInstrumentName()
         {
             // For example "StringEnsemble-Pro-X12-(Win)" keeps "StringEnsemble-Pro-X12" before the
-            // first "-(", cuts at the last hyphen to give "StringEnsemble-Pro", then puts a space
+            // first "-(", cuts at the last hyphen, if any, to give "StringEnsemble-Pro", then puts a space
             // before each capital and hyphen, yielding "String Ensemble - Pro" once the leading
             // space is trimmed.
             var list = this.serialCode.Split(new[] { "-(" }, StringSplitOptions.None).ToList();
@@ -65,7 +65,7 @@ namespace ElneRel.ViewModel
 
             int index = str.LastIndexOf('-');
 
-            var value = string.Concat(str.Substring(0, index).Select(c => char.IsUpper(c) || (c == '-') ? $" {c}" : c.ToString())).TrimStart(' ');
+            var value = string.Concat(str.Substring(0, index < 0 ? str.Length : index).Select(c => char.IsUpper(c) || (c == '-') ? $" {c}" : c.ToString())).TrimStart(' ');
 
             return value;
         }
