@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 
 namespace ElneRel.Tests
 {
@@ -17,12 +18,25 @@ namespace ElneRel.Tests
             Dispose();
         }
 
+        /// <summary>
+        /// A new DownloadManager saves the list once in the background, so a folder may still be
+        /// written to while it is removed: then it is removed again.
+        /// </summary>
         public void Dispose()
         {
             foreach (var folder in new[] { Documents, ApplicationData })
             {
-                if (Directory.Exists(folder))
-                    Directory.Delete(folder, true);
+                for (var tries = 1; Directory.Exists(folder); tries++)
+                {
+                    try
+                    {
+                        Directory.Delete(folder, true);
+                    }
+                    catch (IOException) when (tries < 10)
+                    {
+                        Thread.Sleep(100);
+                    }
+                }
             }
         }
     }
