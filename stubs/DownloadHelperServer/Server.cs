@@ -20,7 +20,7 @@ namespace DownloadHelperServer
     public sealed class Server : IDisposable
     {
         /// <summary>
-        /// The port that 003_ElneRel/App.config names.
+        /// The port that ElneRel/App.config names.
         /// </summary>
         public const int DefaultPort = 8181;
 
