@@ -113,7 +113,7 @@ namespace ElneRel.Models
             }
         }
 
-        // Starts preparation of metatada for the next download
+        // Starts preparation of metadata for the next download
         private const double ProgressToStartPreparingNextDownload = 98.0;
 
         public DownloadQueue(Product instrument, string directoryToSave, string serialCode, int segmentCount = 1, bool autoStart = true)
@@ -168,11 +168,11 @@ namespace ElneRel.Models
             }
         }
 
-        private void AddWatermarkedDownload(string watrmarkedUrl, string directoryToSave, int segmentCount, bool autoStart)
+        private void AddWatermarkedDownload(string watermarkedUrl, string directoryToSave, int segmentCount, bool autoStart)
         {
-            if (!string.IsNullOrEmpty(watrmarkedUrl))
+            if (!string.IsNullOrEmpty(watermarkedUrl))
             {
-                Watermarked = GetNewDownload(watrmarkedUrl, directoryToSave, segmentCount);
+                Watermarked = GetNewDownload(watermarkedUrl, directoryToSave, segmentCount);
                 if (autoStart)
                     Watermarked.Start();
                 Watermarked.StateChanged += DownloaderStateChanged;
@@ -190,7 +190,7 @@ namespace ElneRel.Models
         private void DownloaderStateChanged(Downloader sender, DownloaderState state)
         {
             // Converting status of the queue
-            var state2 = DownloaderState.Downloading;
+            var queueState = DownloaderState.Downloading;
 
             switch (state)
             {
@@ -198,7 +198,7 @@ namespace ElneRel.Models
                 case DownloaderState.Error:
                 case DownloaderState.Cancaling:
                 case DownloaderState.Paused:
-                    state2 = DownloaderState.Paused;
+                    queueState = DownloaderState.Paused;
 
                     if (Watermarked != null && Watermarked.State != DownloaderState.Finished)
                     {
@@ -207,7 +207,7 @@ namespace ElneRel.Models
                     break;
 
                 case DownloaderState.Finishing:
-                    state2 = DownloaderState.Finishing;
+                    queueState = DownloaderState.Finishing;
                     break;
 
                 case DownloaderState.Finished:
@@ -234,14 +234,14 @@ namespace ElneRel.Models
                     break;
             }
 
-            if ((state2 == DownloaderState.Downloading) && (Watermarked != null) && (Watermarked.State != DownloaderState.Finished))
+            if ((queueState == DownloaderState.Downloading) && (Watermarked != null) && (Watermarked.State != DownloaderState.Finished))
             {
                     Watermarked.Start();
             }
 
             if (StateChanged != null)
             {
-                StateChanged(this, state2);
+                StateChanged(this, queueState);
             }
         }
 
@@ -256,35 +256,35 @@ namespace ElneRel.Models
 
         private void RedefineMaximumRate()
         {
-            var activeDownloadsNomber = 0;
+            var activeDownloadsNumber = 0;
 
             if (CurrentDownloader != null 
                 && CurrentDownloader.State != DownloaderState.Finished
                 && CurrentDownloader.State != DownloaderState.Finishing
                 && CurrentDownloader.State != DownloaderState.Paused)
-                    activeDownloadsNomber++;
+                    activeDownloadsNumber++;
 
             if (Watermarked != null 
                 && Watermarked.State != DownloaderState.Finished
                 && Watermarked.State != DownloaderState.Finishing 
                 && Watermarked.State != DownloaderState.Paused)
-                    activeDownloadsNomber++;
+                    activeDownloadsNumber++;
 
-            if (activeDownloadsNomber != 0)
+            if (activeDownloadsNumber != 0)
             {
                 if (CurrentDownloader != null
                     && CurrentDownloader.State != DownloaderState.Finished
                     && CurrentDownloader.State != DownloaderState.Finishing
                     && CurrentDownloader.State != DownloaderState.Paused)
                 {
-                    CurrentDownloader.MaximumRate = maximumRate / activeDownloadsNomber;
+                    CurrentDownloader.MaximumRate = maximumRate / activeDownloadsNumber;
                 }
                 if (Watermarked != null 
                     && Watermarked.State != DownloaderState.Finished
                     && Watermarked.State != DownloaderState.Finishing
                     && Watermarked.State != DownloaderState.Paused)
                 {
-                    Watermarked.MaximumRate = maximumRate / activeDownloadsNomber;
+                    Watermarked.MaximumRate = maximumRate / activeDownloadsNumber;
                 }
             }
         }
@@ -307,21 +307,21 @@ namespace ElneRel.Models
                                  orderby p
                                  select p).ToList();
 
-                var list1 = (from p in partsList select Path.GetFileNameWithoutExtension(p)).ToList();
+                var partNames = (from p in partsList select Path.GetFileNameWithoutExtension(p)).ToList();
 
                 downloadList = downloadList.Except(partsList).ToList();
 
-                for (var i = 0; i < list1.Count; i++)
+                for (var i = 0; i < partNames.Count; i++)
                 {
-                    var num = list1[i].IndexOf(".part", StringComparison.Ordinal);
+                    var partIndex = partNames[i].IndexOf(".part", StringComparison.Ordinal);
 
-                    if (num > 0)
-                        list1[i] = list1[i].Remove(num);
+                    if (partIndex > 0)
+                        partNames[i] = partNames[i].Remove(partIndex);
                 }
 
-                list1 = list1.Distinct().ToList();
+                partNames = partNames.Distinct().ToList();
 
-                downloadList.AddRange(list1.Select(s => partsList.FirstOrDefault(p => p.Contains(s))));
+                downloadList.AddRange(partNames.Select(s => partsList.FirstOrDefault(p => p.Contains(s))));
 
                 return downloadList;
             }
