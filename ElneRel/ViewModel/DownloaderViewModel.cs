@@ -63,7 +63,7 @@ namespace ElneRel.ViewModel
         /// The is backup files
         /// </summary>
         /// <value>The is backup files.</value>
-        bool _isBackupFiles = true;
+        bool _removeBackupFiles = true;
 
         DownloadQueue queue;
         DownloadManager downloaderManager;
@@ -97,13 +97,13 @@ namespace ElneRel.ViewModel
             }
         }
 
-        public bool IsBackupFiles
+        public bool RemoveBackupFiles
         {
-            get => _isBackupFiles;
+            get => _removeBackupFiles;
             set
             {
-                _isBackupFiles = value;
-                RaisePropertyChanged(nameof(IsBackupFiles));
+                _removeBackupFiles = value;
+                RaisePropertyChanged(nameof(RemoveBackupFiles));
             }
         }
 
@@ -243,20 +243,17 @@ namespace ElneRel.ViewModel
 
             if (State == ItemState.Working)
             {
-                var sThread1 = new Thread(OnStarted);
-                sThread1.Start();
+                new Thread(OnStarted).Start();
             }
 
             if (State == ItemState.Paused)
             {
-                var sThread = new Thread(OnPaused);
-                sThread.Start();
+                new Thread(OnPaused).Start();
             }
 
             if (State == ItemState.Ended || State == ItemState.EndedWithError || State == ItemState.Unpacking || State == ItemState.UnpackingFailed)
             {
-                var sThread = new Thread(OnEnded);
-                sThread.Start();
+                new Thread(OnEnded).Start();
             }
 
             RaisePropertyChanged(nameof(Status));
@@ -268,7 +265,7 @@ namespace ElneRel.ViewModel
             if (newState == DownloaderState.Finished)
             {
 
-                Unpack(_isBackupFiles);
+                Unpack(_removeBackupFiles);
 
                 return;
             }
@@ -326,12 +323,12 @@ namespace ElneRel.ViewModel
             if (startRequested || State == ItemState.Working)
                 return;
             startRequested = true;
-            var sthread = new Thread(() =>
+            var thread = new Thread(() =>
             {
                 FileNameVisibility = "Visible";
                 queue.Start();
             });
-            sthread.Start();
+            thread.Start();
         }
 
         private void DeleteDownload()
@@ -342,26 +339,26 @@ namespace ElneRel.ViewModel
 
                 if (result == MessageBoxResult.OK)
                 {
-                    var sthread = new Thread(() =>
+                    var thread = new Thread(() =>
                     {
                         IsBusy = true;
                         downloaderManager.DeleteDownload(queue);
                         DeleteDownloadedFiles();
                         IsBusy = false;
                     });
-                    sthread.Start();
+                    thread.Start();
                 }
             }
             else
             {
-                var sthread = new Thread(() =>
+                var thread = new Thread(() =>
                 {
                     IsBusy = true;
                     downloaderManager.DeleteDownload(queue);
                     DeleteDownloadedFiles();
                     IsBusy = false;
                 });
-                sthread.Start();
+                thread.Start();
             }
         }
 
@@ -397,7 +394,7 @@ namespace ElneRel.ViewModel
         {
             if (pauseRequested || startRequested)
                 return;
-            var sthread = new Thread(() =>
+            var thread = new Thread(() =>
             {
                 pauseRequested = true;
                 IsBusy = true;
@@ -405,7 +402,7 @@ namespace ElneRel.ViewModel
                 IsBusy = false;
                 pauseRequested = false;
             });
-            sthread.Start();
+            thread.Start();
         }
 
         public void UpdateProgress()
@@ -449,9 +446,8 @@ namespace ElneRel.ViewModel
         private void Unpack(bool isRemoveArchive = true)
         {
             //File is ok, start unpacking
-            var sThread = new Thread(() =>
+            var thread = new Thread(() =>
             {
-                string currentfile = String.Empty;
                 do { } while (!queue.IsFinished);
 
                 try
@@ -476,7 +472,6 @@ namespace ElneRel.ViewModel
 
                     foreach (var file in filesToUnpack)
                     {
-                        currentfile = file;
                         string filenameNoExtension = Path.GetFileNameWithoutExtension(file);
                         //Support for 001, 002 - extension
                         if (ArchiveUnpacker.SupportExtension(Path.GetExtension(file)) || ArchiveUnpacker.SupportExtension(Path.GetExtension(filenameNoExtension)))
@@ -544,13 +539,13 @@ namespace ElneRel.ViewModel
                     StatusChanged();
                 }
             });
-            sThread.Start();
+            thread.Start();
 
         }
 
         private void RestartUnpacking()
         {
-            Unpack(_isBackupFiles);
+            Unpack(_removeBackupFiles);
         }
 
         void CheckHash(string filePath, string strFileHash)

@@ -14,7 +14,7 @@ using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using Microsoft.Win32;
 using Microsoft.WindowsAPICodePack.Taskbar;
-using MsgDialog = System.Windows.Forms;
+using WinForms = System.Windows.Forms;
 using ElneRel.Common;
 using ElneRel.Dialogs.MessageBox;
 using ElneRel.Helpers;
@@ -36,7 +36,7 @@ namespace ElneRel.ViewModel
 
     private readonly DownloadManager downloaderManager;
 
-    private bool _isBackupFiles = true;
+    private bool _removeBackupFiles = true;
 
     public static bool ClosingRequested;
 
@@ -134,26 +134,26 @@ namespace ElneRel.ViewModel
       }
     }
 
-    public bool IsBackupFiles
+    public bool RemoveBackupFiles
     {
       get
       {
-        return this._isBackupFiles;
+        return this._removeBackupFiles;
       }
       set
       {
-        this._isBackupFiles = value;
+        this._removeBackupFiles = value;
         if (this.downloaders != null && this.downloaders.Any())
         {
           foreach (var d in this.downloaders)
           {
-            d.IsBackupFiles = value;
+            d.RemoveBackupFiles = value;
           }
         }
         Properties.Settings.Default.RemoveBackupFiles = value;
         Properties.Settings.Default.Save();
 
-        this.RaisePropertyChanged("IsBackupFiles");
+        this.RaisePropertyChanged("RemoveBackupFiles");
       }
     }
 
@@ -268,7 +268,7 @@ namespace ElneRel.ViewModel
     {
       if (!this.IsInDesignMode)
       {
-        this.IsBackupFiles = Properties.Settings.Default.RemoveBackupFiles;
+        this.RemoveBackupFiles = Properties.Settings.Default.RemoveBackupFiles;
 
         // Init commands
         this.DownloadCommand = new RelayCommand(this.Download);
@@ -297,7 +297,7 @@ namespace ElneRel.ViewModel
           lock (this.downloaders)
           {
               this.downloaders.AddRange(
-                this.downloaderManager.Queues.Select(downloader => new DownloaderViewModel(downloader, this.downloaderManager) { IsBackupFiles = IsBackupFiles }));
+                this.downloaderManager.Queues.Select(downloader => new DownloaderViewModel(downloader, this.downloaderManager) { RemoveBackupFiles = RemoveBackupFiles }));
               foreach (var downloader in this.downloaders)
               {
                   downloader.Paused += this.RedefineMaxRate;
@@ -352,11 +352,11 @@ namespace ElneRel.ViewModel
         {
           var serialCodes = Serial.Split(new string[] { "&" }, StringSplitOptions.None);
 
-          using (var folderDialog = new MsgDialog.FolderBrowserDialog())
+          using (var folderDialog = new WinForms.FolderBrowserDialog())
           {
             folderDialog.SelectedPath = GetLastSelectedFolder();
 
-            if (folderDialog.ShowDialog(new WindowWrapper(Application.Current.MainWindow)) == MsgDialog.DialogResult.OK)
+            if (folderDialog.ShowDialog(new WindowWrapper(Application.Current.MainWindow)) == WinForms.DialogResult.OK)
             {
               SaveLastSelectedFolder(folderDialog.SelectedPath);
               foreach (var code in serialCodes)
@@ -401,13 +401,13 @@ namespace ElneRel.ViewModel
       this.textRotationTimer.Enabled = true;
     }
 
-    private void StartTextRotation(TimeSpan afer)
+    private void StartTextRotation(TimeSpan after)
     {
       if (this.textRotationTimer.Enabled)
       {
         return;
       }
-      this.textRotationTimer.Interval = afer.TotalMilliseconds;
+      this.textRotationTimer.Interval = after.TotalMilliseconds;
       this.textRotationTimer.Enabled = true;
     }
 
@@ -499,12 +499,12 @@ namespace ElneRel.ViewModel
 
     private void DownloadPending(string serialCode, bool needToShowDialog = true)
     {
-      using (var folderDialog = new MsgDialog.FolderBrowserDialog())
+      using (var folderDialog = new WinForms.FolderBrowserDialog())
       {
         folderDialog.SelectedPath = GetLastSelectedFolder();
 
         if (!needToShowDialog ||
-            folderDialog.ShowDialog(new WindowWrapper(Application.Current.MainWindow)) == MsgDialog.DialogResult.OK)
+            folderDialog.ShowDialog(new WindowWrapper(Application.Current.MainWindow)) == WinForms.DialogResult.OK)
         {
           this.SaveLastSelectedFolder(folderDialog.SelectedPath);
           this.BubbleShowTime = TimeSpan.FromMinutes(100);
@@ -518,7 +518,7 @@ namespace ElneRel.ViewModel
 
           var index =
             pendingDownloaders.IndexOf(
-              pendingDownloaders.Select(p => p).FirstOrDefault(p => p.SerialCode == serialCode));
+              pendingDownloaders.FirstOrDefault(p => p.SerialCode == serialCode));
 
           pendingDownloaders.RemoveAt(index);
 
@@ -552,11 +552,11 @@ namespace ElneRel.ViewModel
     {
       var serials = this.pendingDownloaders.Select(p => p.SerialCode).ToList();
 
-      using (var folderDialog = new MsgDialog.FolderBrowserDialog())
+      using (var folderDialog = new WinForms.FolderBrowserDialog())
       {
         folderDialog.SelectedPath = GetLastSelectedFolder();
 
-        if (folderDialog.ShowDialog(new WindowWrapper(Application.Current.MainWindow)) == MsgDialog.DialogResult.OK)
+        if (folderDialog.ShowDialog(new WindowWrapper(Application.Current.MainWindow)) == WinForms.DialogResult.OK)
         {
           SaveLastSelectedFolder(folderDialog.SelectedPath);
           foreach (var serial in serials)
@@ -574,7 +574,7 @@ namespace ElneRel.ViewModel
         using var key = Registry.CurrentUser.CreateSubKey(LastSelectedFolderRegistryEntryPath);
         key.SetValue("lastSelectedFolder", folderPath);
       }
-      catch (Exception ex)
+      catch (Exception)
       {
 
       }
@@ -635,7 +635,7 @@ namespace ElneRel.ViewModel
       catch (Exception)
       {
         this.BubbleMessageText = string.Empty;
-        this.InvokeInMainThread(() => MsgDialog.MessageBox.Show(new WindowWrapper(Application.Current.MainWindow), CantGetProductMessage, @"Braberel", MsgDialog.MessageBoxButtons.OK, MsgDialog.MessageBoxIcon.Asterisk));
+        this.InvokeInMainThread(() => WinForms.MessageBox.Show(new WindowWrapper(Application.Current.MainWindow), CantGetProductMessage, @"Braberel", WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Asterisk));
 
         return;
       }
@@ -645,12 +645,12 @@ namespace ElneRel.ViewModel
         // Download
         this.InvokeInMainThread(() =>
         {
-          using (var folderDialog = new MsgDialog.FolderBrowserDialog())
+          using (var folderDialog = new WinForms.FolderBrowserDialog())
           {
             folderDialog.SelectedPath = GetLastSelectedFolder();
 
             if (!needToShowDialog ||
-                folderDialog.ShowDialog(new WindowWrapper(Application.Current.MainWindow)) == MsgDialog.DialogResult.OK)
+                folderDialog.ShowDialog(new WindowWrapper(Application.Current.MainWindow)) == WinForms.DialogResult.OK)
             {
               SaveLastSelectedFolder(folderDialog.SelectedPath);
               var defaultSaveFolder = folderDialog.SelectedPath;
@@ -671,7 +671,7 @@ namespace ElneRel.ViewModel
                 sb.AppendLine();
                 sb.Append(string.Join(Environment.NewLine, sameDownloads.Select(t => t.Name).ToArray()));
 
-                MsgDialog.MessageBox.Show(new WindowWrapper(Application.Current.MainWindow), sb.ToString(), @"Braberel", MsgDialog.MessageBoxButtons.OK, MsgDialog.MessageBoxIcon.Asterisk);
+                WinForms.MessageBox.Show(new WindowWrapper(Application.Current.MainWindow), sb.ToString(), @"Braberel", WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Asterisk);
               }
             }
           }
@@ -701,7 +701,7 @@ namespace ElneRel.ViewModel
       {
         result = false;
 
-        this.InvokeInMainThread(() => MsgDialog.MessageBox.Show(new WindowWrapper(Application.Current.MainWindow), ex.Message, "Braberel", MsgDialog.MessageBoxButtons.OK, MsgDialog.MessageBoxIcon.Error));
+        this.InvokeInMainThread(() => WinForms.MessageBox.Show(new WindowWrapper(Application.Current.MainWindow), ex.Message, "Braberel", WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Error));
       }
 
       return result;
@@ -799,7 +799,7 @@ namespace ElneRel.ViewModel
       {
         Application.Current.Dispatcher.Invoke(action, args);
       }
-      catch (Exception ex)
+      catch (Exception)
       {
       }
     }
@@ -812,13 +812,13 @@ namespace ElneRel.ViewModel
 
       if (info.AvailableFreeSpace < product.TotalSize)
       {
-        this.InvokeInMainThread(() => MsgDialog.MessageBox.Show(
+        this.InvokeInMainThread(() => WinForms.MessageBox.Show(
           new WindowWrapper(Application.Current.MainWindow),
           string.Format("You have not enough disk space to download the \"{0}\".", product.Name),
           @"Braberel",
-          MsgDialog.MessageBoxButtons.OK,
-          MsgDialog.MessageBoxIcon.Error,
-          MsgDialog.MessageBoxDefaultButton.Button1
+          WinForms.MessageBoxButtons.OK,
+          WinForms.MessageBoxIcon.Error,
+          WinForms.MessageBoxDefaultButton.Button1
           ));
 
         return false;
@@ -834,13 +834,13 @@ namespace ElneRel.ViewModel
 
     private bool ShowDiskSpaceWarning(Product product)
     {
-      if (MsgDialog.MessageBox.Show(
+      if (WinForms.MessageBox.Show(
         new WindowWrapper(Application.Current.MainWindow),
         string.Format("You may be having not enough disk space to unpack the \"{0}\" after downloading.", product.Name),
         @"Braberel",
-        MsgDialog.MessageBoxButtons.OKCancel,
-        MsgDialog.MessageBoxIcon.Exclamation,
-        MsgDialog.MessageBoxDefaultButton.Button1) == MsgDialog.DialogResult.Cancel)
+        WinForms.MessageBoxButtons.OKCancel,
+        WinForms.MessageBoxIcon.Exclamation,
+        WinForms.MessageBoxDefaultButton.Button1) == WinForms.DialogResult.Cancel)
       {
         this.StopTextRotation();
         return false;
@@ -880,7 +880,7 @@ namespace ElneRel.ViewModel
 
         this.MessagesHelper.Messages = api.GetMessages(this.Serial);
       }
-      catch (Exception ex)
+      catch (Exception)
       {
 
       }
