@@ -180,7 +180,6 @@ namespace UnrarApplication
 
             string extension = Path.GetExtension(archivePath);
             string archiveNameWithoutExtension = Path.GetFileNameWithoutExtension(archivePath);
-            var archiveName = Path.GetFileName(archivePath);
             var archiveNameExtension = Path.GetExtension(archiveNameWithoutExtension);
 
             Regex archiveFileNamesPattern;

@@ -64,7 +64,7 @@ namespace ElneRel.Helpers
             return helper;
         }
 
-        private void SaveToFile(Messages messagess)
+        private void SaveToFile(Messages messagesToSave)
         {
             try
             {
@@ -72,7 +72,7 @@ namespace ElneRel.Helpers
                 // Has no effect if the folder already exists; it is needed before the first save.
                 Directory.CreateDirectory(MessagesSavePath);
                 Serializer<Messages> ser = new Serializer<Messages>();
-                ser.SerializeObject(path, messagess);
+                ser.SerializeObject(path, messagesToSave);
             }
             catch (Exception)
             {

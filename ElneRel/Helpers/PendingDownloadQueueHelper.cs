@@ -110,8 +110,8 @@ namespace ElneRel.Helpers
                 if (File.Exists(path))
                 {
                     string json = File.ReadAllText(path);
-                    var com = JsonConvert.DeserializeObject<PendingData>(json);
-                    name = com.Name;
+                    var pendingData = JsonConvert.DeserializeObject<PendingData>(json);
+                    name = pendingData.Name;
                 }
             }
 

@@ -42,7 +42,7 @@ namespace ElneRel.Models
         private readonly static string SerializationPath = System.IO.Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.Personal), @"dordaVo\Braberel\Downloader");
         private readonly string mainSerialisationFile = System.IO.Path.Combine(SerializationPath, "elnerel_main.srl");
-        private readonly string reservSerialisationFile = System.IO.Path.Combine(SerializationPath, "elnerel_reserv.srl");
+        private readonly string reserveSerialisationFile = System.IO.Path.Combine(SerializationPath, "elnerel_reserv.srl");
 
         /// <summary>
         /// Management of the downloads
@@ -70,7 +70,7 @@ namespace ElneRel.Models
             {
                 try
                 {
-                    Queues = File.Exists(reservSerialisationFile) ? serializer.DeSerializeObject(reservSerialisationFile) : null;
+                    Queues = File.Exists(reserveSerialisationFile) ? serializer.DeSerializeObject(reserveSerialisationFile) : null;
                 }
                 catch (Exception)
                 {
@@ -108,7 +108,7 @@ namespace ElneRel.Models
             lock (Queues)
             {
                 serializer.SerializeObject(mainSerialisationFile, this.Queues);
-                serializer.SerializeObject(reservSerialisationFile, Queues);
+                serializer.SerializeObject(reserveSerialisationFile, Queues);
             }
         }
 

@@ -47,9 +47,7 @@ namespace ElneRel.Models
                 // 25000 ms replaces GetRequest's 10000 ms default for this call.
                 var request = (HttpWebRequest) GetRequest(location, 25000);
                 request.KeepAlive = true;
-                HttpWebResponse response = (HttpWebResponse) request.GetResponse();
-                ProductsData data = PathHelper.GetProductsDataFromStream(response.GetResponseStream());
-                return data;
+                return PathHelper.GetProductsDataFromStream(request.GetResponse().GetResponseStream());
             }
             catch (Exception exception)
             {

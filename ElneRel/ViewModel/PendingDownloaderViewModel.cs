@@ -5,16 +5,13 @@
 using GalaSoft.MvvmLight;
 using System;
 using System.Linq;
-using System.Runtime.Serialization.Json;
-using GalaSoft.MvvmLight.Ioc;
 
 using System.Windows.Input;
 using GalaSoft.MvvmLight.Command;
-using System.Net.NetworkInformation;
 
 namespace ElneRel.ViewModel
 {
-    public class PendingDownloaderViewModel : GalaSoft.MvvmLight.ViewModelBase
+    public class PendingDownloaderViewModel : ViewModelBase
     {
         private Action<string, bool> downloadCallback { get; set; }
         private string instrumentName;
@@ -65,9 +62,7 @@ namespace ElneRel.ViewModel
 
             int index = str.LastIndexOf('-');
 
-            var value = string.Concat(str.Substring(0, index < 0 ? str.Length : index).Select(c => char.IsUpper(c) || (c == '-') ? $" {c}" : c.ToString())).TrimStart(' ');
-
-            return value;
+            return string.Concat(str.Substring(0, index < 0 ? str.Length : index).Select(c => char.IsUpper(c) || (c == '-') ? $" {c}" : c.ToString())).TrimStart(' ');
         }
 
         private void StartDownload()
