@@ -62,8 +62,8 @@ namespace ElneRel.Models
 
         private static int getOSArchitecture()
         {
-            string pa = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE");
-            return ((string.IsNullOrEmpty(pa) || string.Compare(pa, 0, "x86", 0, 3, true) == 0) ? 32 : 64);
+            string processorArchitecture = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE");
+            return ((string.IsNullOrEmpty(processorArchitecture) || string.Compare(processorArchitecture, 0, "x86", 0, 3, true) == 0) ? 32 : 64);
         }
 
         private static string getOSInfo()

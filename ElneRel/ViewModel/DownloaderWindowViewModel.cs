@@ -439,9 +439,9 @@ namespace ElneRel.ViewModel
           case NotifyCollectionChangedAction.Remove:
             lock (this.downloaders)
             {
-              var list = this.downloaders.Where(t => !e.OldItems.Cast<DownloadQueue>().Contains(t.Queue)).ToList();
+              var remaining = this.downloaders.Where(t => !e.OldItems.Cast<DownloadQueue>().Contains(t.Queue)).ToList();
               this.downloaders.Clear();
-              this.downloaders.AddRange(list);
+              this.downloaders.AddRange(remaining);
 
               if (!this.downloaders.Any())
               {

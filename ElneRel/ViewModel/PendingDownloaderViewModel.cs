@@ -57,12 +57,12 @@ namespace ElneRel.ViewModel
             // first "-(", cuts at the last hyphen, if any, to give "StringEnsemble-Pro", then puts a space
             // before each capital and hyphen, yielding "String Ensemble - Pro" once the leading
             // space is trimmed.
-            var list = this.serialCode.Split(new[] { "-(" }, StringSplitOptions.None).ToList();
-            var str = list[0];
+            var parts = this.serialCode.Split(new[] { "-(" }, StringSplitOptions.None).ToList();
+            var name = parts[0];
 
-            int index = str.LastIndexOf('-');
+            int index = name.LastIndexOf('-');
 
-            return string.Concat(str.Substring(0, index < 0 ? str.Length : index).Select(c => char.IsUpper(c) || (c == '-') ? $" {c}" : c.ToString())).TrimStart(' ');
+            return string.Concat(name.Substring(0, index < 0 ? name.Length : index).Select(c => char.IsUpper(c) || (c == '-') ? $" {c}" : c.ToString())).TrimStart(' ');
         }
 
         private void StartDownload()
