@@ -60,9 +60,9 @@ namespace ElneRel.ViewModel
         private const string DeleteItemRequest = @"All files of this product will be deleted from disk. Do you really want to do this?";
 
         /// <summary>
-        /// The is backup files
+        /// Whether the archives are removed after unpacking
         /// </summary>
-        /// <value>The is backup files.</value>
+        /// <value>Whether the archives are removed.</value>
         bool _removeBackupFiles = true;
 
         DownloadQueue queue;
